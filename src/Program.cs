@@ -110,11 +110,11 @@ namespace pss_to_pmf
 
         static bool SaveAsPMF(string fn)
         {
-            // Registers are pushed before the file is opened, so the image and sp are changed even
-            // if writing fails.
-            pushregs();
             try
             {
+                // Registers are pushed before the file is opened, so the image and sp are changed even
+                // if writing fails; a push outside the image is reported here and the file skipped.
+                pushregs();
                 // Remove file extension from fn and replace w/ .BIN
                 fn = Path.ChangeExtension(fn, "bin");
 
@@ -147,7 +147,11 @@ namespace pss_to_pmf
 
         static void Main(string[] args)
         {
-            // Throws if no folder argument is given, since this is outside the try.
+            if (args.Length == 0)
+            {
+                Console.WriteLine("Usage: pss_to_pmf <folder>");
+                return;
+            }
             var dir = args[0];
             try
             {

@@ -101,12 +101,15 @@ namespace pss_to_pmf.Tests
         {
             var good = WritePss("good.pss", new ushort[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 0x8000, 10, 11, 12 }, 0, new byte[49152]);
             File.WriteAllBytes(Path.Combine(dir, "short.pss"), new byte[20]);
+            // A full header with sp 0xFF00 but a short file: the push falls outside the memory read.
+            WritePss("truncated.pss", new ushort[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 0xFF00, 10, 11, 12 }, 0, new byte[100]);
             File.WriteAllBytes(Path.Combine(dir, "note.txt"), new byte[60000]);
 
             var printed = Run(dir);
 
             Assert.Contains("Error occured while reading PSS file", printed);
             Assert.False(File.Exists(Path.Combine(dir, "short.bin")));
+            Assert.Contains("Error occured while writing the PMF file", printed);
             Assert.False(File.Exists(Path.Combine(dir, "note.bin")));
             Assert.Contains("File " + good + " converted to PMF (bin)", printed);
             Assert.Equal(49154, new FileInfo(Path.Combine(dir, "good.bin")).Length);
