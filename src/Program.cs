@@ -13,21 +13,19 @@ namespace pss_to_pmf
         static byte[] pssExtra = new byte[512];
         static ushort GetWord(byte[] arr, int idx)
         {
-            ushort a = arr[idx];
             // Little-endian: low byte at idx, high byte at idx+1; e.g. bytes 0x34,0x12 give
             // 0x1234.
-            return (ushort)(a + (arr[idx + 1] << 8));
+            return (ushort)(arr[idx] + (arr[idx + 1] << 8));
 
         }
         static void push(ushort w)
         {
             // Mimics a stack push: high byte at sp-1, low byte at sp-2, then sp drops by 2, so the
             // last pushed word is at the final sp.
-            var curstack = sp;
             // Memory image starts at address 16384, so address A is index A-16384; sp must be at
             // least 16386 or the index goes negative.
-            pssMemory[curstack - 1 - 16384] = (byte)(w >> 8);
-            pssMemory[curstack - 2 - 16384] = (byte)(w & 0x00FF);
+            pssMemory[sp - 1 - 16384] = (byte)(w >> 8);
+            pssMemory[sp - 2 - 16384] = (byte)(w & 0x00FF);
             sp -= 2;
 
         }
