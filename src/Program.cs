@@ -87,10 +87,7 @@ namespace pss_to_pmf
             push(ix);
             push(iy);
             // Header byte 30 goes in the low byte and interrupt mode 2 is fixed in the high byte.
-            byte highbyte = pssHeader[30];
-            ushort im = ((ushort)(2 << 8));
-            ushort tmpReg = (ushort)(highbyte | im);
-            push(tmpReg);
+            push((ushort)(pssHeader[30] | (2 << 8)));
 
             push(ir);
         }
